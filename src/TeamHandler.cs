@@ -1,4 +1,3 @@
-using HarmonyLib.Tools;
 using MenuLib.MonoBehaviors;
 using Newtonsoft.Json;
 using Photon.Pun;
