@@ -193,8 +193,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-
         public static void LogException(Exception e) => Console.WriteLine($"{e.GetType().FullName}: {e.Message}\n{e.StackTrace}");
     }
 }

@@ -35,8 +35,6 @@ namespace UnityEngine
             if (obj is GameObject go) go.DestroyTree();
             else if (obj is Component c) { c.gameObject.components.Remove(c); c.destroyed = true; }
         }
-
-        public override string ToString() => name;
     }
 
     public sealed class GameObject : Object
