@@ -81,9 +81,7 @@ public class MenuManager : MonoBehaviour
     {
         Engine.Post(() =>
         {
-            MenuPage page = MenuPage.Create<MenuPage>(_headerText, canvas);
-            page.closable = true;
-            MenuPage.Text(_bodyText, page.transform);
+            MenuPage page = MenuPage.Popup(_headerText, _bodyText);
             MenuPage.Button(_buttonText, page.transform, () => PageClose(page, true));
             PageOpen(page, false);
         });
@@ -140,6 +138,15 @@ public class MenuPage : MonoBehaviour
         go.transform.parent = parent;
         T page = go.AddComponent<T>();
         page.menuHeaderName = header;
+        return page;
+    }
+
+    /// <summary>A popup page with its header and text; the caller adds its buttons and opens it.</summary>
+    internal static MenuPage Popup(string header, string body)
+    {
+        MenuPage page = Create<MenuPage>(header, MenuManager.instance.canvas);
+        page.closable = true;
+        Text(body, page.transform);
         return page;
     }
 
@@ -213,9 +220,7 @@ public class MenuButton : MonoBehaviour
             return;
         }
         MenuButtonPopUp popUp = menuButtonPopUp;
-        MenuPage page = MenuPage.Create<MenuPage>(popUp.headerText, MenuManager.instance.canvas);
-        page.closable = true;
-        MenuPage.Text(popUp.bodyText, page.transform);
+        MenuPage page = MenuPage.Popup(popUp.headerText, popUp.bodyText);
         MenuPage.Button("Yes", page.transform, () => { MenuManager.instance.PageClose(page, true); popUp.option1Event.Invoke(); });
         MenuPage.Button("No", page.transform, () => MenuManager.instance.PageClose(page, true));
         MenuManager.instance.PageOpen(page, false);
