@@ -35,6 +35,7 @@ namespace RepoVersus
         internal static string newestToast = "";
 
         private ConfigEntry<bool> hideLobbyName;
+        internal ConfigEntry<string> serverAddress;
 
         private static WebSocket? ws;
         private static REPOPopupPage lobbyPage = null!;
@@ -93,6 +94,7 @@ namespace RepoVersus
         private void Awake()
         {
             hideLobbyName = Config.Bind("General", "Hide lobby name", false);
+            serverAddress = Config.Bind("General", "Server address", "https://lobby-server.example");
             Instance = this;
 
             // The plugin object is detached from its parent and hidden from the scene hierarchy.
@@ -428,7 +430,7 @@ namespace RepoVersus
 
         private IEnumerator tryAndReconnect()
         {
-            UIManager.SetToast("Disconnected from the server, reconnecting...", 15);
+            StartCoroutine(UIManager.SetToast("Disconnected from the server, reconnecting...", 15));
 
             // This makes at most ten attempts, one second apart.
             for (int i = 0; i < 10; i++)
@@ -449,7 +451,7 @@ namespace RepoVersus
             }
             else
             {
-                UIManager.SetToast("Reconnected to the server!", 5);
+                StartCoroutine(UIManager.SetToast("Reconnected to the server!", 5));
             }
 
             // The team gets the current lobby whether the reconnect succeeded or not. After a
@@ -462,7 +464,8 @@ namespace RepoVersus
         {
             if (ws != null && ws.IsAlive) return;
             Console.WriteLine("Connecting to the websocket");
-            ws = new WebSocket($"wss://lobby-server.example/ws/{currentLobby.name}/{getPlayerName()}/{key}");
+            // ws for http and wss for https.
+            ws = new WebSocket($"ws{ServerManager.adress.Substring(4)}/ws/{currentLobby.name}/{getPlayerName()}/{key}");
             ws.OnOpen += (sender, e) =>
             {
                 Console.WriteLine("Connected to the websocket");
@@ -688,6 +691,10 @@ namespace RepoVersus
                         $"The websocket to the lobby was closed for unclean reason:\n{e.Reason}\nCode: {e.Code}");
                     Console.ResetColor();
                     ws = null;
+                    // Only a live socket's drop starts reconnecting; tryAndReconnect counts its own
+                    // failed attempts.
+                    if (!wsOn) return;
+                    wsOn = false;
                     StartCoroutine(tryAndReconnect());
                 }
                 else

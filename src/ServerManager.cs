@@ -40,7 +40,7 @@ internal static class ServerManager
         RepoVersus.sendWsMessage(encodedMessage);
     }
 
-    private static string adress = "https://versus-lobby.example";
+    internal static string adress => RepoVersus.Instance.serverAddress.Value;
 
     internal static IEnumerator getRequest(string endpoint)
     {
