@@ -112,10 +112,7 @@ namespace RepoVersus.Tests
             Directory.Delete(folder, true);
         }
     }
-}
 
-namespace RepoVersus.Tests
-{
     /// <summary>Two teams' hosts against one server: Alice has created lobby ABC and Bob has joined it.</summary>
     internal sealed class TwoTeams : IDisposable
     {

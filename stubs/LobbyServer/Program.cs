@@ -112,11 +112,13 @@ async Task Handle(Lobby lobby, string name, JsonObject packet)
 {
     string type = (string?)packet["type"] ?? "";
     string action = (string?)packet["action"] ?? "";
-    if (type == "update" && action.StartsWith("bounce "))
+    if (type == "update")
     {
-        action = action.Substring("bounce ".Length);
-        await Send(lobby, new JsonObject { ["type"] = "update", ["action"] = action, ["player"] = name });
-        if (action == "level" && ++lobby.Players[name].Levels >= lobby.Settings.levels)
+        // "bounce X" goes back to the sender too, as X; any other action goes to the others only.
+        bool bounce = action.StartsWith("bounce ");
+        if (bounce) action = action.Substring("bounce ".Length);
+        await Send(lobby, new JsonObject { ["type"] = "update", ["action"] = action, ["player"] = name }, except: bounce ? null : name);
+        if (bounce && action == "level" && ++lobby.Players[name].Levels >= lobby.Settings.levels)
         {
             lobby.Started = false;
             lobby.Seed = Lobby.NewSeed();
@@ -124,8 +126,6 @@ async Task Handle(Lobby lobby, string name, JsonObject packet)
             await Send(lobby, new JsonObject { ["type"] = "finish", ["winner"] = name, ["newSeed"] = lobby.Seed });
         }
     }
-    else if (type == "update")
-        await Send(lobby, new JsonObject { ["type"] = "update", ["action"] = action, ["player"] = name }, except: name);
     else if (type == "ready")
         await Send(lobby, new JsonObject { ["type"] = "ready", ["player"] = name }, except: name);
     else if (type == "setting")
