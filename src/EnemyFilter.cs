@@ -46,7 +46,7 @@ namespace RepoVersus
                 return;
             }
             // No filtering when the filter has at least as many entries as there are candidates.
-            if(_enemiesList.Count >= RepoVersus.currentLobby.settings.enemyFilter.Count)
+            if(_enemiesList.Count <= RepoVersus.currentLobby.settings.enemyFilter.Count)
             {
                 //Team up can spawn all enemies so if it happens where could REPO spawn...
                 return;

@@ -517,7 +517,7 @@ namespace RepoVersus
                     }
                     else if (packet.action == "forfeit")
                     {
-                        UIManager.SetToast($"{packet.player} has forfeit the match.", 10);
+                        StartCoroutine(UIManager.SetToast($"{packet.player} has forfeit the match.", 10));
                     }
                 }
                 else if (packet.type == "join")

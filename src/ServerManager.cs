@@ -35,7 +35,7 @@ internal static class ServerManager
     {
         UpdateOutboundPacket updateOutboundPacket = new UpdateOutboundPacket();
         updateOutboundPacket.type = "update";
-        updateOutboundPacket.action = "bounce enemy";
+        updateOutboundPacket.action = "bounce level";
         string encodedMessage = JsonUtility.ToJson(updateOutboundPacket);
         RepoVersus.sendWsMessage(encodedMessage);
     }

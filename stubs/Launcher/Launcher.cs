@@ -68,6 +68,14 @@ public static class Launcher
                 case "click": Input.Click(Find<MenuButton>(b => Same(b.buttonText.text, rest), rest).gameObject); break;
                 case "escape": Input.PressEscape(); break;
                 case "hostleft": NetworkManager.instance.OnMasterClientSwitched(); break;
+                case "extract": InRun(); RoundDirector.instance.ExtractionCompleted(); break;
+                case "complete": InRun(); RunManager.instance.ChangeLevel(true, false); break;
+                case "die": InRun(); RunManager.instance.ChangeLevel(false, true); break;
+                case "teammate": MenuPageLobby.instance.PlayerAdd(rest); break;
+                case "rpc":
+                    string[] call = rest.Split(new[] { ' ' }, 2);
+                    PunManager.instance.photonView.Receive(call[0], call.Length > 1 ? call[1].Split('|').Select(a => a.Trim()).ToArray() : new string[0]);
+                    break;
                 case "wait": waitUntil = Time.time + float.Parse(rest, CultureInfo.InvariantCulture); break;
                 case "type":
                     REPOInputField field = Find<REPOInputField>(f => rest.StartsWith(f.labelTMP.text + " ", StringComparison.OrdinalIgnoreCase), rest);
@@ -85,6 +93,12 @@ public static class Launcher
             }
         });
         for (int i = 0; i < 5; i++) Frame();
+    }
+
+    /// <summary>The game's level events happen only in a run level.</summary>
+    private static void InRun()
+    {
+        if (!RunManager.instance.levels.Contains(RunManager.instance.levelCurrent)) throw new InvalidOperationException("Not in a run level");
     }
 
     private static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);

@@ -81,9 +81,9 @@ public class RunManager : MonoBehaviour
         {
             if (_completedLevel && levels.Contains(levelCurrent))
             {
-                StatsManager.instance.SaveRun(levelsCompleted);
                 levelsCompleted++;
                 SemiFunc.StatSetRunLevel(levelsCompleted);
+                StatsManager.instance.SaveRun(levelsCompleted);
             }
             SetRunLevel();
         }
@@ -166,7 +166,7 @@ public class StatsManager : MonoBehaviour
 
     private void Awake() => instance = this;
 
-    /// <summary>Saves the run as it stood when the level just completed began.</summary>
+    /// <summary>Saves the run as it stands before its next level.</summary>
     internal void SaveRun(int levelsCompleted) => saves[saveFileCurrent] = levelsCompleted;
 }
 

@@ -2,6 +2,7 @@
 // level's enemies by that seed, and its multiplayer-items setting.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace RepoSeeded
 {
@@ -44,7 +45,7 @@ namespace RepoSeeded
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static EnemySetup EnemyTypeRNGSeeder(List<EnemySetup> _enemiesList)
         {
-            string salt = "enemy " + RunManager.instance.levelsCompleted + " " + _enemiesList.Count;
+            string salt = "enemy " + RunManager.instance.levelsCompleted + " " + string.Join(",", _enemiesList.Select(e => e.name));
             return _enemiesList[RepoSeeded.Roll(salt, _enemiesList.Count)];
         }
     }
