@@ -14,12 +14,12 @@ namespace RepoVersus
         [HarmonyPatch("SetupBeforeLevelLoad")]
         static void filterLevel()
         {
+            // Snapshot taken before filtering. The postfix assigns it back as the levels list.
+            original = new List<Level>(RunManager.instance.levels);
             if (!SemiFunc.IsMasterClientOrSingleplayer())
             {
                 return;
             }
-            // Snapshot taken before filtering. The postfix assigns it back as the levels list.
-            original = new List<Level>(RunManager.instance.levels);
             // Skipped when the filter names as many levels as exist, or more.
             if(RunManager.instance.levels.Count <= RepoVersus.currentLobby.settings.levelFilter.Count)
             {

@@ -20,7 +20,7 @@ namespace RepoVersus;
 
 /// <summary>
 /// Blocks the game's start while a match is running. PreventExtraStart patches the same method the
-/// opposite way, and Harmony stops running the original once any prefix returns false.
+/// same way.
 /// </summary>
 [HarmonyPatch(typeof(MenuPageLobby), nameof(MenuPageLobby.ButtonStart))]
 public class PreventStart
@@ -193,7 +193,7 @@ public class InterceptExtraction
 
                 // Skips at most up to the last level, so a filter that excludes every level cannot
                 // loop forever.
-                while(RunManager.instance.levelsCompleted < (RepoVersus.currentLobby.settings.levels - 1))
+                for (int skipped = 0; RunManager.instance.levelsCompleted + skipped < (RepoVersus.currentLobby.settings.levels - 1); skipped++)
                 {
                     var lvlName = RepoSeeded.RepoSeeded.advanceRNG(RunManager.instance.levelsCompleted).Replace("Level - ", "");
                     // A level passes only when its name holds the chosen filter name; for filter
@@ -290,7 +290,7 @@ public class PreventExtraStart
 {
     public static bool Prefix()
     {
-        return RepoVersus.inMatch;
+        return !RepoVersus.inMatch;
     }
 }
 

@@ -458,7 +458,7 @@ public class RepoVersus : BaseUnityPlugin
 
     private void showMatchEndedScreen()
     {
-        if (returningToLobby)
+        if (!currentLobby.started)
         {
             return;
         }
@@ -485,8 +485,6 @@ public class RepoVersus : BaseUnityPlugin
         if (SemiFunc.MenuLevel())
         {
             startedInLobbyMenu = true;
-            // showMatchEndedScreen does nothing while returningToLobby is set, and it is set
-            // above, so this call shows nothing.
             showMatchEndedScreen();
         }
 
@@ -773,6 +771,10 @@ public class RepoVersus : BaseUnityPlugin
                 Console.WriteLine($"The websocket to the lobby was closed for unclean reason:\n{e.Reason}\nCode: {e.Code}");
                 Console.ResetColor();
                 ws = null;
+                // Only a live socket's drop starts reconnecting; tryAndReconnect counts its own
+                // failed attempts.
+                if (!wsOn) return;
+                wsOn = false;
                 StartCoroutine(tryAndReconnect());
             }
             else

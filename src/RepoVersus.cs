@@ -1,7 +1,9 @@
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -39,6 +41,10 @@ namespace RepoVersus
 
         private static WebSocket? ws;
         private static REPOPopupPage lobbyPage = null!;
+
+        // The socket raises its events on its own thread; Update runs them on the main thread.
+        private static readonly ConcurrentQueue<Action> mainThreadActions = new ConcurrentQueue<Action>();
+        private static int mainThreadId;
 
         internal const bool DEBUG = false;
 
@@ -96,6 +102,7 @@ namespace RepoVersus
             hideLobbyName = Config.Bind("General", "Hide lobby name", false);
             serverAddress = Config.Bind("General", "Server address", "https://lobby-server.example");
             Instance = this;
+            mainThreadId = Thread.CurrentThread.ManagedThreadId;
 
             // The plugin object is detached from its parent and hidden from the scene hierarchy.
             base.gameObject.transform.parent = null;
@@ -141,6 +148,17 @@ namespace RepoVersus
 
             Logger.LogInfo(
                 $"{Info.Metadata.GUID} v{Info.Metadata.Version} has loaded!");
+        }
+
+        private static void onMainThread(Action action)
+        {
+            if (Thread.CurrentThread.ManagedThreadId == mainThreadId) action();
+            else mainThreadActions.Enqueue(action);
+        }
+
+        private void Update()
+        {
+            while (mainThreadActions.TryDequeue(out Action action)) action();
         }
 
         internal static void setNewLobbyForTeam()
@@ -261,7 +279,7 @@ namespace RepoVersus
                 {
                     REPOButton repoButton2 = MenuAPI.CreateREPOButton("Leave Lobby", () =>
                     {
-                        ws.Close();
+                        leaveLobby();
                         lobbyPage.ClosePage(true);
                         ChangeMenuButtons.updateStartButton();
                     }, parent, new Vector2(50, 35));
@@ -305,9 +323,8 @@ namespace RepoVersus
                 req,
                 response =>
                 {
-                    // Any response that contains the text "error" counts as failure, and its error
-                    // field is shown.
-                    bool created = !response.Contains("error");
+                    // Any response with an error field counts as failure, and that field is shown.
+                    bool created = string.IsNullOrEmpty(JsonUtility.FromJson<ServerManager.GenericResponse>(response).error);
                     if (created)
                     {
                         createdLobby(response);
@@ -333,7 +350,7 @@ namespace RepoVersus
                 req,
                 response =>
                 {
-                    bool joined = !response.Contains("error");
+                    bool joined = string.IsNullOrEmpty(JsonUtility.FromJson<ServerManager.GenericResponse>(response).error);
                     if (joined)
                     {
                         joinedLobby(response);
@@ -360,7 +377,7 @@ namespace RepoVersus
 
         private void showMatchEndedScreen()
         {
-            if (returningToLobby) return;
+            if (!currentLobby.started) return;
             MenuManager.instance.PagePopUp("Match ended", Color.red,
                 "The ongoing match has ended, you can now ready up and play another round!", "Close", false);
             UIManager.SetToast("");
@@ -466,7 +483,7 @@ namespace RepoVersus
             Console.WriteLine("Connecting to the websocket");
             // ws for http and wss for https.
             ws = new WebSocket($"ws{ServerManager.adress.Substring(4)}/ws/{currentLobby.name}/{getPlayerName()}/{key}");
-            ws.OnOpen += (sender, e) =>
+            ws.OnOpen += (sender, e) => onMainThread(() =>
             {
                 Console.WriteLine("Connected to the websocket");
                 // When wsOn is already set, the socket held in ws is closed instead of being
@@ -482,9 +499,9 @@ namespace RepoVersus
 
 
                 setNewLobbyForTeam();
-            };
+            });
 
-            ws.OnMessage += (sender, e) =>
+            ws.OnMessage += (sender, e) => onMainThread(() =>
             {
                 ServerManager.UpdateInboundPacket packet = JsonUtility.FromJson<ServerManager.UpdateInboundPacket>(e.Data);
                 Console.WriteLine("Message received: " + e.Data);
@@ -533,7 +550,7 @@ namespace RepoVersus
                     {
                         // The loop leaves the count at 0 only when the local player is ready and
                         // no other remaining player is ready, and also when no players remain. A
-                        // count of 0 means the local player wins.
+                        // count of 0 in a started match means the local player wins.
                         if (player.Value.ready && player.Key != getPlayerName())
                         {
                             remainingReadyPlayers++;
@@ -545,7 +562,7 @@ namespace RepoVersus
                         break;
                     }
 
-                    if (remainingReadyPlayers == 0)
+                    if (remainingReadyPlayers == 0 && currentLobby.started)
                     {
                         playerWon();
                     }
@@ -679,8 +696,8 @@ namespace RepoVersus
                     currentLobby.started = false;
                         
                 }
-            };
-            ws.OnClose += (sender, e) =>
+            });
+            ws.OnClose += (sender, e) => onMainThread(() =>
             {
                 // After an unclean close, ws is set to null so that ConnectToLobbyWs builds a new
                 // socket instead of returning early.
@@ -712,7 +729,7 @@ namespace RepoVersus
 
                     setNewLobbyForTeam();
                 }
-            };
+            });
             ws.ConnectAsync();
         }
 

@@ -37,7 +37,7 @@ namespace RepoVersus
             {
                 PunManager.instance.photonView.RPC("newToast", Photon.Pun.RpcTarget.Others, text);
             }
-            toastText.text = text;
+            if (toastText != null) toastText.text = text;
             RepoVersus.newestToast = text;
         }
 
@@ -52,9 +52,9 @@ namespace RepoVersus
             {
                 PunManager.instance.photonView.RPC("newToast", Photon.Pun.RpcTarget.Others, text, seconds);
             }
-            toastText.text = text;
+            if (toastText != null) toastText.text = text;
             yield return new WaitForSeconds(seconds);
-            if (toastText.text == text)
+            if (toastText != null && toastText.text == text)
             {
                 toastText.text = RepoVersus.newestToast;
             }

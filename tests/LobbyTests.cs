@@ -68,12 +68,14 @@ namespace RepoVersus.Tests
             carol.Enter("abc", "Join Lobby");
             Assert.Contains("Players\n  Alice\n  Bob\n  Carol\n", alice.Show("escape", "click Versus Lobby"));
 
-            carol.Send("click Leave Lobby");
-            alice.Seen("{\"type\":\"leave\",\"player\":\"Carol\"}", 1);
-            Assert.Contains("Players\n  Alice\n  Bob\n#", alice.Show("escape", "click Versus Lobby"));
-
             bob.Send("escape", "click Ready up");
             alice.Seen("{\"type\":\"ready\",\"player\":\"Bob\"}", 1);
+            carol.Send("click Leave Lobby");
+            alice.Seen("{\"type\":\"leave\",\"player\":\"Carol\"}", 1);
+            bob.Seen("{\"type\":\"leave\",\"player\":\"Carol\"}", 1);
+            Assert.Contains("Players\n  Alice\n  Bob\n#", alice.Show("escape", "click Versus Lobby"));
+            bob.Show();
+            Assert.DoesNotContain("RPC newToast() to Others", bob.Output);
             alice.Show("escape", "click Start match");
             bob.ShowUntil("Run level 1");
             alice.ShowUntil("Run level 1");
