@@ -5,7 +5,7 @@ using HarmonyLib;
 namespace RepoVersus
 {
     [HarmonyPatch(typeof(MenuManager))]
-    class pleaseHelpOhgodFuckUI
+    class MenuManagerPatcher
     {
         [HarmonyPatch("Update")]
         [HarmonyPrefix]

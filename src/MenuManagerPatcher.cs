@@ -7,7 +7,7 @@ using UnityEngine;
 namespace RepoVersus
 {
     [HarmonyPatch(typeof(MenuManager))]
-    class pleaseHelpOhgodFuckUI
+    class MenuManagerPatcher
     {
         /// <summary>
         /// Replaces MenuManager.Update entirely by returning false. Any behaviour of the game's
@@ -16,15 +16,15 @@ namespace RepoVersus
         [HarmonyPrefix, HarmonyPatch("Update")]
         static bool patch()
         {
-            MenuManager __instance = MenuManager.instance;
+            MenuManager menuManager = MenuManager.instance;
 
             // The hover target is cleared every frame before buttons register again.
-            __instance.currentMenuID = "";
-            __instance.currentMenuIDTransform = null;
+            menuManager.currentMenuID = "";
+            menuManager.currentMenuIDTransform = null;
 
             // Iterates a copy, so buttons added or removed during hover calls cannot break the
             // loop.
-            List<MenuButton> list = __instance.allMenuButtons.ToList();
+            List<MenuButton> list = menuManager.allMenuButtons.ToList();
             foreach (MenuButton button in list)
             {
                 // Skips a button that is not hovered and whose page is inactive or closing, unless
@@ -70,67 +70,67 @@ namespace RepoVersus
             // Menu sounds play at the player, or at the manager when there is no player.
             if (PlayerController.instance)
             {
-                __instance.soundPosition = PlayerController.instance.transform.position;
+                menuManager.soundPosition = PlayerController.instance.transform.position;
             }
             else
             {
-                __instance.soundPosition = __instance.transform.position;
+                menuManager.soundPosition = menuManager.transform.position;
             }
 
-            switch (__instance.currentMenuState)
+            switch (menuManager.currentMenuState)
             {
                 case MenuManager.MenuState.Open:
-                    __instance.StateOpen();
+                    menuManager.StateOpen();
                     // stateStart is cleared after the state handler has run once.
-                    __instance.stateStart = false;
+                    menuManager.stateStart = false;
                     break;
                 case MenuManager.MenuState.Closed:
-                    __instance.StateClosed();
-                    __instance.stateStart = false;
+                    menuManager.StateClosed();
+                    menuManager.stateStart = false;
                     break;
             }
             if (Input.GetMouseButton(0))
             {
                 // Zero means "not held", so the press position is captured only once per press.
-                if (__instance.mouseHoldPosition == Vector2.zero)
+                if (menuManager.mouseHoldPosition == Vector2.zero)
                 {
-                    __instance.mouseHoldPosition = SemiFunc.UIMousePosToUIPos();
+                    menuManager.mouseHoldPosition = SemiFunc.UIMousePosToUIPos();
                 }
             }
             else
             {
-                __instance.mouseHoldPosition = Vector2.zero;
+                menuManager.mouseHoldPosition = Vector2.zero;
             }
-            if (__instance.textInputActive)
+            if (menuManager.textInputActive)
             {
                 // The check comes before the decrement, so the flag clears one frame after the
                 // timer reaches zero.
-                if (__instance.textInputActiveTimer <= 0)
+                if (menuManager.textInputActiveTimer <= 0)
                 {
-                    __instance.textInputActive = false;
+                    menuManager.textInputActive = false;
                 }
-                __instance.textInputActiveTimer -= Time.deltaTime;
+                menuManager.textInputActiveTimer -= Time.deltaTime;
             }
-            if (__instance.cutsceneSoundOverride)
+            if (menuManager.cutsceneSoundOverride)
             {
                 // When the timer runs out, every menu sound goes back to the default type.
-                if (__instance.cutsceneSoundOverrideTimer <= 0)
+                if (menuManager.cutsceneSoundOverrideTimer <= 0)
                 {
-                    __instance.cutsceneSoundOverride = false;
-                    __instance.soundAction.Type = __instance.defaultSoundType;
-                    __instance.soundConfirm.Type = __instance.defaultSoundType;
-                    __instance.soundDeny.Type = __instance.defaultSoundType;
-                    __instance.soundDud.Type = __instance.defaultSoundType;
-                    __instance.soundTick.Type = __instance.defaultSoundType;
-                    __instance.soundHover.Type = __instance.defaultSoundType;
-                    __instance.soundPageIntro.Type = __instance.defaultSoundType;
-                    __instance.soundPageOutro.Type = __instance.defaultSoundType;
-                    __instance.soundWindowPopUp.Type = __instance.defaultSoundType;
-                    __instance.soundWindowPopUpClose.Type = __instance.defaultSoundType;
-                    __instance.soundMove.Type = __instance.defaultSoundType;
+                    menuManager.cutsceneSoundOverride = false;
+                    menuManager.soundAction.Type = menuManager.defaultSoundType;
+                    menuManager.soundConfirm.Type = menuManager.defaultSoundType;
+                    menuManager.soundDeny.Type = menuManager.defaultSoundType;
+                    menuManager.soundDud.Type = menuManager.defaultSoundType;
+                    menuManager.soundTick.Type = menuManager.defaultSoundType;
+                    menuManager.soundHover.Type = menuManager.defaultSoundType;
+                    menuManager.soundPageIntro.Type = menuManager.defaultSoundType;
+                    menuManager.soundPageOutro.Type = menuManager.defaultSoundType;
+                    menuManager.soundWindowPopUp.Type = menuManager.defaultSoundType;
+                    menuManager.soundWindowPopUpClose.Type = menuManager.defaultSoundType;
+                    menuManager.soundMove.Type = menuManager.defaultSoundType;
                     
                 }
-                __instance.cutsceneSoundOverrideTimer -= Time.deltaTime;
+                menuManager.cutsceneSoundOverrideTimer -= Time.deltaTime;
             }
 
             return false;
