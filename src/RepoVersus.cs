@@ -482,7 +482,7 @@ namespace RepoVersus
             if (ws != null && ws.IsAlive) return;
             Console.WriteLine("Connecting to the websocket");
             // ws for http and wss for https.
-            ws = new WebSocket($"ws{ServerManager.adress.Substring(4)}/ws/{currentLobby.name}/{getPlayerName()}/{key}");
+            ws = new WebSocket($"ws{ServerManager.address.Substring(4)}/ws/{currentLobby.name}/{getPlayerName()}/{key}");
             ws.OnOpen += (sender, e) => onMainThread(() =>
             {
                 Console.WriteLine("Connected to the websocket");

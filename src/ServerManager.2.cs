@@ -15,7 +15,7 @@ namespace RepoVersus
 {
     internal static class ServerManager
     {
-        private static string adress = "https://lobby-server.example";
+        private static string address = "https://lobby-server.example";
 
         [Serializable]
         public class GenericUnsafeRequest
@@ -374,7 +374,7 @@ namespace RepoVersus
 
         internal static IEnumerator getRequest(string endpoint)
         {
-            using (UnityWebRequest webRequest = UnityWebRequest.Get(adress + endpoint))
+            using (UnityWebRequest webRequest = UnityWebRequest.Get(address + endpoint))
             {
                 yield return webRequest.SendWebRequest();
             }
@@ -384,7 +384,7 @@ namespace RepoVersus
         {
             byte[] messageB = System.Text.Encoding.UTF8.GetBytes(message);
 
-            using (UnityWebRequest www = new UnityWebRequest(adress + endpoint, "POST"))
+            using (UnityWebRequest www = new UnityWebRequest(address + endpoint, "POST"))
             {
                 // Create a UploadHandlerRaw with the data
                 www.uploadHandler = new UploadHandlerRaw(messageB);
@@ -413,7 +413,7 @@ namespace RepoVersus
             string json = JsonUtility.ToJson(message);
             byte[] messageB = System.Text.Encoding.UTF8.GetBytes(json);
 
-            using (UnityWebRequest www = new UnityWebRequest(adress + endpoint, "POST"))
+            using (UnityWebRequest www = new UnityWebRequest(address + endpoint, "POST"))
             {
                 // Create a UploadHandlerRaw with the data
                 www.uploadHandler = new UploadHandlerRaw(messageB);

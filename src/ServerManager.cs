@@ -40,11 +40,11 @@ internal static class ServerManager
         RepoVersus.sendWsMessage(encodedMessage);
     }
 
-    internal static string adress => RepoVersus.Instance.serverAddress.Value;
+    internal static string address => RepoVersus.Instance.serverAddress.Value;
 
     internal static IEnumerator getRequest(string endpoint)
     {
-        using (UnityWebRequest webRequest = UnityWebRequest.Get(adress + endpoint))
+        using (UnityWebRequest webRequest = UnityWebRequest.Get(address + endpoint))
         {
             yield return webRequest.SendWebRequest();
         }
@@ -57,7 +57,7 @@ internal static class ServerManager
     internal static IEnumerator postTextRequest(string endpoint, string message, Action<string> callOnComplete = null)
     {
         byte[] messageB = Encoding.UTF8.GetBytes(message);
-        using (UnityWebRequest www = new UnityWebRequest(adress + endpoint, "POST"))
+        using (UnityWebRequest www = new UnityWebRequest(address + endpoint, "POST"))
         {
             www.uploadHandler = (UploadHandler)new UploadHandlerRaw(messageB);
             www.downloadHandler = (DownloadHandler)new DownloadHandlerBuffer();
@@ -84,7 +84,7 @@ internal static class ServerManager
         // JsonUtility writes only public or serialized fields of message.
         string jsonString = JsonUtility.ToJson(message);
         byte[] messageB = Encoding.UTF8.GetBytes(jsonString);
-        using (UnityWebRequest www = new UnityWebRequest(adress + endpoint, "POST"))
+        using (UnityWebRequest www = new UnityWebRequest(address + endpoint, "POST"))
         {
             www.uploadHandler = (UploadHandler)new UploadHandlerRaw(messageB);
             www.downloadHandler = (DownloadHandler)new DownloadHandlerBuffer();
