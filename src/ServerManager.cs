@@ -59,8 +59,8 @@ internal static class ServerManager
         byte[] messageB = Encoding.UTF8.GetBytes(message);
         using (UnityWebRequest www = new UnityWebRequest(address + endpoint, "POST"))
         {
-            www.uploadHandler = (UploadHandler)new UploadHandlerRaw(messageB);
-            www.downloadHandler = (DownloadHandler)new DownloadHandlerBuffer();
+            www.uploadHandler = new UploadHandlerRaw(messageB);
+            www.downloadHandler = new DownloadHandlerBuffer();
             www.SetRequestHeader("Content-Type", "text/plain");
             yield return www.SendWebRequest();
             if (www.result != UnityWebRequest.Result.Success)
@@ -86,8 +86,8 @@ internal static class ServerManager
         byte[] messageB = Encoding.UTF8.GetBytes(jsonString);
         using (UnityWebRequest www = new UnityWebRequest(address + endpoint, "POST"))
         {
-            www.uploadHandler = (UploadHandler)new UploadHandlerRaw(messageB);
-            www.downloadHandler = (DownloadHandler)new DownloadHandlerBuffer();
+            www.uploadHandler = new UploadHandlerRaw(messageB);
+            www.downloadHandler = new DownloadHandlerBuffer();
             www.SetRequestHeader("Content-Type", "application/json");
             yield return www.SendWebRequest();
             if (www.result != UnityWebRequest.Result.Success)
@@ -131,16 +131,16 @@ internal static class ServerManager
             // visibility.
             if (seedField != null && seedField.repoScrollViewElement != null)
             {
-                ((TMP_Text)seedField.labelTMP).text = $"Seed: {RepoVersus.currentLobby.seed}";
+                seedField.labelTMP.text = $"Seed: {RepoVersus.currentLobby.seed}";
                 seedField.repoScrollViewElement.visibility = RepoVersus.currentLobby.settings.setSeed;
             }
             if (levelsField != null)
             {
-                ((TMP_Text)levelsField.labelTMP).text = $"Levels: {RepoVersus.currentLobby.settings.levels}";
+                levelsField.labelTMP.text = $"Levels: {RepoVersus.currentLobby.settings.levels}";
             }
             if (ffOnDeathField != null)
             {
-                ((TMP_Text)ffOnDeathField.labelTMP).text = $"Forfeit on death: {(RepoVersus.currentLobby.settings.forfeitOnDeath ? "On" : "Off")}";
+                ffOnDeathField.labelTMP.text = $"Forfeit on death: {(RepoVersus.currentLobby.settings.forfeitOnDeath ? "On" : "Off")}";
             }
             if (levelFilterButton != null)
             {
@@ -167,9 +167,9 @@ internal static class ServerManager
                     enemyFilterFields[enemyName].repoScrollViewElement.visibility = RepoVersus.currentLobby.settings.enemyFilter.Contains(enemyName);
                 }
             }
-            // Comparing through UnityEngine.Object uses Unity's equality, which also treats a
-            // destroyed label as null.
-            if ((UnityEngine.Object)useMultiplayerItemsField != (UnityEngine.Object)null)
+            // The label is a Unity object, so Unity's equality also treats a destroyed label as
+            // null.
+            if (useMultiplayerItemsField != null)
             {
                 bool isOn = RepoVersus.currentLobby.settings.useMultiplayerItems;
                 // Non-hosts apply the lobby's multiplayer-items setting to RepoSeeded here, but
