@@ -155,7 +155,7 @@ public class RepoVersus : BaseUnityPlugin
         // The seed comes from the lobby, so the library must not pick its own.
         RepoSeeded.RepoSeeded.randomizeSeed = false;
         MenuAPI.AddElementToLobbyMenu(parent => {
-            var createLobbyButton = MenuAPI.CreateREPOButton("Versus Lobby", openLobbyPage, parent, new Vector3(128, 64, 0));
+            MenuAPI.CreateREPOButton("Versus Lobby", openLobbyPage, parent, new Vector3(128, 64, 0));
         });
 
         // The Forfeit button is added only for the master client or in singleplayer.
@@ -163,7 +163,7 @@ public class RepoVersus : BaseUnityPlugin
         {
             if(SemiFunc.IsMasterClientOrSingleplayer())
             {
-                var forfeitButton = MenuAPI.CreateREPOButton("Forfeit", () =>
+                MenuAPI.CreateREPOButton("Forfeit", () =>
                 {
                     playerForfeit();
                 }, parent, new Vector2(126, 70));
@@ -291,20 +291,19 @@ public class RepoVersus : BaseUnityPlugin
                 lobbyPage.AddElementToScrollView(scrollView =>
                 {
                     // Code input field
-                    var id = MenuAPI.CreateREPOInputField(
+                    return MenuAPI.CreateREPOInputField(
                         "Lobby name",
                         code => { currentCode = code.Replace(" ", "").ToUpper(); },
                         scrollView,
                         default,
                         false,
                         "",
-                        currentCode);
-                    return id.rectTransform;
+                        currentCode).rectTransform;
                 });
 
                 lobbyPage.AddElement(page =>
                 {
-                    var js = MenuAPI.CreateREPOButton(
+                    MenuAPI.CreateREPOButton(
                         "Create Lobby",
                         () =>
                         {
@@ -322,7 +321,7 @@ public class RepoVersus : BaseUnityPlugin
 
                 lobbyPage.AddElement(page =>
                 {
-                    var jj = MenuAPI.CreateREPOButton(
+                    MenuAPI.CreateREPOButton(
                         "Join Lobby",
                         () =>
                         {
@@ -349,7 +348,7 @@ public class RepoVersus : BaseUnityPlugin
             {
                 lobbyPage.AddElement(parent =>
                 {
-                    var closeButton = MenuAPI.CreateREPOButton(
+                    MenuAPI.CreateREPOButton(
                     "Leave Lobby",
                     () =>
                     {

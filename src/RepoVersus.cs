@@ -114,12 +114,12 @@ namespace RepoVersus
             RepoSeeded.RepoSeeded.shouldSave = true;
             RepoSeeded.RepoSeeded.randomizeSeed = false;
 
-            MenuAPI.AddElementToLobbyMenu(parent => { REPOButton repoButton = MenuAPI.CreateREPOButton("Versus Lobby", openLobbyPage, parent, new Vector2(128, 64)); });
+            MenuAPI.AddElementToLobbyMenu(parent => { MenuAPI.CreateREPOButton("Versus Lobby", openLobbyPage, parent, new Vector2(128, 64)); });
             MenuAPI.AddElementToEscapeMenu(parent =>
             {
                 // Only the master client or a single player gets the Forfeit button.
                 if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
-                REPOButton repoButton = MenuAPI.CreateREPOButton("Forfeit", () => { playerForfeit(); },parent, new Vector2(126, 70));
+                MenuAPI.CreateREPOButton("Forfeit", () => { playerForfeit(); },parent, new Vector2(126, 70));
             });
 
             MenuAPI.AddElementToMainMenu(parent =>
@@ -205,9 +205,6 @@ namespace RepoVersus
                     lobbyPage.AddElementToScrollView(scrollView =>
                     {
                         REPOLabel repoLabel = MenuAPI.CreateREPOLabel("The lobby leader has not",scrollView, new Vector2());
-                        {
-                            
-                        };
                         repoLabel.rectTransform.localScale = new Vector2(0.7f, 0.7f);
                         repoLabel.labelTMP.color = Color.gray;
                         return repoLabel.rectTransform;
@@ -216,9 +213,6 @@ namespace RepoVersus
                     lobbyPage.AddElementToScrollView(scrollView =>
                     {
                         REPOLabel repoLabel = MenuAPI.CreateREPOLabel("joined a RepoVersus lobby yet.",scrollView, new Vector2());
-                        {
-                            
-                        };
                         repoLabel.rectTransform.localScale = new Vector2(0.7f, 0.7f);
                         repoLabel.labelTMP.color = Color.gray;
                         return repoLabel.rectTransform;
@@ -232,14 +226,13 @@ namespace RepoVersus
                 lobbyPage.AddElementToScrollView(scrollView =>
                 {
                     // The code is typed with spaces removed and in upper case before it is sent.
-                    REPOInputField repoInputField3 = MenuAPI.CreateREPOInputField("Lobby name", (code) => { currentCode = code.Replace(" ", "").ToUpper(); }, scrollView, new Vector2(), false, "",
-                        currentCode);
-                    return repoInputField3.rectTransform;
+                    return MenuAPI.CreateREPOInputField("Lobby name", (code) => { currentCode = code.Replace(" ", "").ToUpper(); }, scrollView, new Vector2(), false, "",
+                        currentCode).rectTransform;
                 });
 
                 lobbyPage.AddElement(page =>
                 {
-                    REPOButton repoButton2 = MenuAPI.CreateREPOButton("Create Lobby", () =>
+                    MenuAPI.CreateREPOButton("Create Lobby", () =>
                     {
                         StartCoroutine(MakeLobby(currentCode, (bool created) =>
                         {
@@ -253,7 +246,7 @@ namespace RepoVersus
                 });
                 lobbyPage.AddElement(page =>
                 {
-                    REPOButton repoButton3 = MenuAPI.CreateREPOButton("Join Lobby", () =>
+                    MenuAPI.CreateREPOButton("Join Lobby", () =>
                     {
                         StartCoroutine(JoinLobby(currentCode, (bool joined) =>
                         {
@@ -277,7 +270,7 @@ namespace RepoVersus
             {
                 lobbyPage.AddElement(parent =>
                 {
-                    REPOButton repoButton2 = MenuAPI.CreateREPOButton("Leave Lobby", () =>
+                    MenuAPI.CreateREPOButton("Leave Lobby", () =>
                     {
                         leaveLobby();
                         lobbyPage.ClosePage(true);

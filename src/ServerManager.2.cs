@@ -205,8 +205,7 @@ namespace RepoVersus
                         options.ToArray(),
                         levelFilter);
                         UIManager.removeSliderBackground(slider);
-                        RectTransform toReturn = slider.rectTransform;
-                        return toReturn;
+                        return slider.rectTransform;
                     });
 
                     // Multiplayer items

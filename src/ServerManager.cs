@@ -338,7 +338,9 @@ internal static class ServerManager
             {
                 page.AddElementToScrollView(delegate (Transform scrollView)
                 {
-                    Action<bool> obj = delegate (bool randomize)
+                    // The toggle is labelled "Randomize seed", so ON means setSeed is false and
+                    // the default is inverted.
+                    return MenuAPI.CreateREPOToggle("Randomize seed", delegate (bool randomize)
                     {
                         setSeed = !randomize;
                         // This only runs from user input, after the seed field below has been
@@ -355,18 +357,13 @@ internal static class ServerManager
                         string encodedMessage = JsonUtility.ToJson(settingsPacket);
                         RepoVersus.sendWsMessage(encodedMessage);
                         RepoVersus.setNewLobbyForTeam();
-                    };
-                    Transform parent = scrollView;
-                    // The toggle is labelled "Randomize seed", so ON means setSeed is false and
-                    // the default is inverted.
-                    bool defaultValue = !setSeed;
-                    return MenuAPI.CreateREPOToggle("Randomize seed", obj, parent, default(Vector2), "ON", "OFF", defaultValue).rectTransform;
+                    }, scrollView, default(Vector2), "ON", "OFF", !setSeed).rectTransform;
                 });
 
                 page.AddElementToScrollView(delegate (Transform scrollView)
                 {
-                    string labelName = "Seed";
-                    Action<string> onInputChange = delegate (string newSeed)
+                    // The field starts empty, with the current seed only as placeholder text.
+                    seedFieldHost = MenuAPI.CreateREPOInputField("Seed", delegate (string newSeed)
                     {
                         // The seed is applied locally before the packet goes out, so the host does
                         // not wait for a round trip.
@@ -377,18 +374,14 @@ internal static class ServerManager
                         string encodedMessage = JsonUtility.ToJson(settingsPacket);
                         RepoVersus.sendWsMessage(encodedMessage);
                         RepoVersus.setNewLobbyForTeam();
-                    };
-                    Transform parent = scrollView;
-                    string placeholderText = RepoVersus.currentLobby.seed;
-                    // The field starts empty, with the current seed only as placeholder text.
-                    seedFieldHost = MenuAPI.CreateREPOInputField(labelName, onInputChange, parent, default(Vector2), hasSubmitButton: false, "", placeholderText);
+                    }, scrollView, default(Vector2), hasSubmitButton: false, "", RepoVersus.currentLobby.seed);
                     return seedFieldHost.rectTransform;
                 });
                 seedFieldHost.repoScrollViewElement.visibility = setSeed;
 
                 page.AddElementToScrollView(delegate (Transform scrollView)
                 {
-                    Action<bool> obj = delegate (bool ffOnDeath)
+                    return MenuAPI.CreateREPOToggle("Forfeit on death", delegate (bool ffOnDeath)
                     {
                         forfeitOnDeath = ffOnDeath;
                         SettingsPacket settingsPacket = new SettingsPacket();
@@ -397,15 +390,12 @@ internal static class ServerManager
                         string encodedMessage = JsonUtility.ToJson(settingsPacket);
                         RepoVersus.sendWsMessage(encodedMessage);
                         RepoVersus.setNewLobbyForTeam();
-                    };
-                    Transform parent = scrollView;
-                    bool defaultValue = forfeitOnDeath;
-                    return MenuAPI.CreateREPOToggle("Forfeit on death", obj, parent, default(Vector2), "ON", "OFF", defaultValue).rectTransform;
+                    }, scrollView, default(Vector2), "ON", "OFF", forfeitOnDeath).rectTransform;
                 });
                 
                 page.AddElementToScrollView(delegate (Transform scrollView)
                 {
-                    Action<bool> obj = delegate (bool mpItems)
+                    return MenuAPI.CreateREPOToggle("Multiplayer items", delegate (bool mpItems)
                     {
                         useMultiplayerItems = mpItems;
                         RepoSeeded.RepoSeeded.setUseMultiplayerItems(mpItems ? RepoSeeded.RepoSeeded.UseMultiplayerItems.Override : RepoSeeded.RepoSeeded.UseMultiplayerItems.Disabled);
@@ -415,17 +405,13 @@ internal static class ServerManager
                         string encodedMessage = JsonUtility.ToJson(settingsPacket);
                         RepoVersus.sendWsMessage(encodedMessage);
                         RepoVersus.setNewLobbyForTeam();
-                    };
-                    Transform parent = scrollView;
-                    bool defaultValue = useMultiplayerItems;
-                    return MenuAPI.CreateREPOToggle("Multiplayer items", obj, parent, default(Vector2), "ON", "OFF", defaultValue).rectTransform;
+                    }, scrollView, default(Vector2), "ON", "OFF", useMultiplayerItems).rectTransform;
                 });
 
                 page.AddElementToScrollView(delegate (Transform scrollView)
                 {
-                    string labelName = "Levels";
-                    string labelDesc = "";
-                    Action<int> onIntChange = delegate (int lvls)
+                    // The level count ranges from 1 to 20.
+                    REPOSlider slider = MenuAPI.CreateREPOSlider("Levels", "", delegate (int lvls)
                     {
                         levels = lvls;
                         SettingsPacket settingsPacket = new SettingsPacket();
@@ -434,11 +420,7 @@ internal static class ServerManager
                         string encodedMessage = JsonUtility.ToJson(settingsPacket); 
                         RepoVersus.sendWsMessage(encodedMessage);
                         RepoVersus.setNewLobbyForTeam();
-                    };
-                    Transform parent = scrollView;
-                    int defaultValue = levels;
-                    // The level count ranges from 1 to 20.
-                    REPOSlider slider = MenuAPI.CreateREPOSlider(labelName, labelDesc, onIntChange, parent, default(Vector2), 1, 20, defaultValue);
+                    }, scrollView, default(Vector2), 1, 20, levels);
                     UIManager.removeSliderBackground(slider);
                     return slider.rectTransform;
                 });
@@ -486,15 +468,12 @@ internal static class ServerManager
             {
                 filterPage.AddElementToScrollView(delegate (Transform parent)
                 {
-                    string label = option;
-                    Transform parent2 = parent;
-                    var optionToggle = MenuAPI.CreateREPOToggle(label, delegate (bool isOn)
+                    return MenuAPI.CreateREPOToggle(option, delegate (bool isOn)
                         {
                             // Each foreach iteration has its own option variable, so every toggle
                             // reports its own name.
                             onClick(option, isOn);
-                        }, parent2, default(Vector2), "ON", "OFF", defaultValue(option));
-                    return optionToggle.rectTransform;
+                        }, parent, default(Vector2), "ON", "OFF", defaultValue(option)).rectTransform;
                 });
             }
             
@@ -543,18 +522,16 @@ internal static class ServerManager
                 }
                 SettingsPacket settingsPacket = new SettingsPacket();
                 settingsPacket.setting = "enemyFilter";
-                string label = enemy;
-                bool isOn = on;
                 // A char plus a string concatenates, so turning off an option named "Alpha" sends
                 // "XAlpha" and turning it back on sends "VAlpha".
-                settingsPacket.newValue = (isOn ? 'V' : 'X') + label;
+                settingsPacket.newValue = (on ? 'V' : 'X') + enemy;
                 string encodedMessage = JsonUtility.ToJson(settingsPacket);
                 RepoVersus.sendWsMessage(encodedMessage);
                 RepoVersus.setNewLobbyForTeam();
             }, (string enemy) => !enemyFilter.Contains(enemy));
             filterPage.AddElement(delegate (Transform parent)
             {
-                REPOButton obj = MenuAPI.CreateREPOButton("Close", delegate
+                MenuAPI.CreateREPOButton("Close", delegate
                 {
                     filterPage.ClosePage();
                     page.gameObject.SetActive(true);
@@ -582,16 +559,14 @@ internal static class ServerManager
                 }
                 SettingsPacket settingsPacket = new SettingsPacket();
                 settingsPacket.setting = "levelFilter";
-                string label = level;
-                bool isOn = on;
-                settingsPacket.newValue = (isOn ? 'V' : 'X') + label;
+                settingsPacket.newValue = (on ? 'V' : 'X') + level;
                 string encodedMessage = JsonUtility.ToJson(settingsPacket);
                 RepoVersus.sendWsMessage(encodedMessage);
                 RepoVersus.setNewLobbyForTeam();
             }, (string level) => !levelFilter.Contains(level));
             filterPage.AddElement(delegate (Transform parent)
             {
-                REPOButton obj = MenuAPI.CreateREPOButton("Close", delegate
+                MenuAPI.CreateREPOButton("Close", delegate
                 {
                     filterPage.ClosePage();
                     page.gameObject.SetActive(true);
