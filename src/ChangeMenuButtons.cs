@@ -88,10 +88,10 @@ namespace RepoVersus
                     button.button.onClick.AddListener(delegate
                     {
                         button.enabled = false;
-                        ServerManager.UpdateOutboundPacket sock = new ServerManager.UpdateOutboundPacket();
-                        sock.type = "start";
-                        sock.action = "";
-                        RepoVersus.sendWsMessage(JsonUtility.ToJson(sock));
+                        ServerManager.UpdateOutboundPacket packet = new ServerManager.UpdateOutboundPacket();
+                        packet.type = "start";
+                        packet.action = "";
+                        RepoVersus.sendWsMessage(JsonUtility.ToJson(packet));
                     });
                 }
                 else
@@ -100,10 +100,10 @@ namespace RepoVersus
                     // each click toggles between ready and unready.
                     button.button.onClick.AddListener(delegate
                     {
-                        ServerManager.UpdateOutboundPacket sock = new ServerManager.UpdateOutboundPacket();
-                        sock.type = "ready";
-                        sock.action = "";
-                        RepoVersus.sendWsMessage(JsonUtility.ToJson(sock));
+                        ServerManager.UpdateOutboundPacket packet = new ServerManager.UpdateOutboundPacket();
+                        packet.type = "ready";
+                        packet.action = "";
+                        RepoVersus.sendWsMessage(JsonUtility.ToJson(packet));
 
                         // This indexing throws if the player has no entry; the button is disabled
                         // below in that case.

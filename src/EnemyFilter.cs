@@ -53,10 +53,10 @@ namespace RepoVersus
             }
             for (int i = 0; i < _enemiesList.Count; i++)
             {
-                EnemySetup thisOne = _enemiesList[i];
+                EnemySetup thisEnemy = _enemiesList[i];
                 // The Count > 1 check always leaves at least one enemy. The i-- revisits the index
                 // after a removal.
-                if (RepoVersus.currentLobby.settings.enemyFilter.Contains(shortenedEnemyName(thisOne.name)) && _enemiesList.Count > 1)
+                if (RepoVersus.currentLobby.settings.enemyFilter.Contains(shortenedEnemyName(thisEnemy.name)) && _enemiesList.Count > 1)
                 {
                     _enemiesList.RemoveAt(i);
                     i--;

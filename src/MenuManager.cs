@@ -358,7 +358,7 @@ public class HideRoomError
 }
 
 [HarmonyPatch(typeof(NetworkManager), nameof(NetworkManager.OnJoinRoomFailed), new Type[] { typeof(short), typeof(string)} )]
-public class HideRoomError2
+public class HideJoinRoomFailed
 {
     public static bool Prefix()
     {
@@ -367,7 +367,7 @@ public class HideRoomError2
 }
 
 [HarmonyPatch(typeof(GameDirector), nameof(GameDirector.OverrideZeroPlayerDeath))]
-public class DontPeopleGetEliminated
+public class DontEliminatePlayers
 {
     /// <summary>
     /// Always skips the zero-player death override, so players are not eliminated through it.

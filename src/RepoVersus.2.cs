@@ -199,8 +199,8 @@ public class RepoVersus : BaseUnityPlugin
             // buttons are looked up.
             quitButton.localPosition = tutorialButton.localPosition;
 
-            var extraButton = mainTransform.Find("Menu Button - Settings");
-            extraButton.localPosition = singlePlayerButton.localPosition;
+            var settingsButton = mainTransform.Find("Menu Button - Settings");
+            settingsButton.localPosition = singlePlayerButton.localPosition;
         });
 
         Logger.LogInfo($"{Info.Metadata.GUID} v{Info.Metadata.Version} has loaded!");
@@ -267,21 +267,21 @@ public class RepoVersus : BaseUnityPlugin
             {
                 lobbyPage.AddElementToScrollView(scrollView =>
                 {
-                    var id = MenuAPI.CreateREPOLabel(
+                    var label = MenuAPI.CreateREPOLabel(
                         "The lobby leader has not",
                         scrollView);
-                    id.rectTransform.localScale = new Vector2(0.7f, 0.7f);
-                    id.labelTMP.color = Color.gray;
-                    return id.rectTransform;
+                    label.rectTransform.localScale = new Vector2(0.7f, 0.7f);
+                    label.labelTMP.color = Color.gray;
+                    return label.rectTransform;
                 });
                 lobbyPage.AddElementToScrollView(scrollView =>
                 {
-                    var id = MenuAPI.CreateREPOLabel(
+                    var label = MenuAPI.CreateREPOLabel(
                         "joined a RepoVersus lobby yet.",
                         scrollView);
-                    id.rectTransform.localScale = new Vector2(0.7f, 0.7f);
-                    id.labelTMP.color = Color.gray;
-                    return id.rectTransform;
+                    label.rectTransform.localScale = new Vector2(0.7f, 0.7f);
+                    label.labelTMP.color = Color.gray;
+                    return label.rectTransform;
                 });
 
                 lobbyPage.OpenPage(false);
@@ -679,31 +679,31 @@ public class RepoVersus : BaseUnityPlugin
             {
                 // The setting value always comes as a string; booleans are compared with "True"
                 // and levels is parsed as an integer, which throws on text that is not a number.
-                var level = JsonUtility.FromJson<ServerManager.SettingsPacket>(e.Data);
+                var settingPacket = JsonUtility.FromJson<ServerManager.SettingsPacket>(e.Data);
 
-                if(level.setting == "levels")
+                if(settingPacket.setting == "levels")
                 {
-                    currentLobby.settings.levels = Int32.Parse(level.newValue);
+                    currentLobby.settings.levels = Int32.Parse(settingPacket.newValue);
                 }
-                else if(level.setting == "seed")
+                else if(settingPacket.setting == "seed")
                 {
-                    setSeed(level.newValue);
+                    setSeed(settingPacket.newValue);
                 }
-                else if (level.setting == "setSeed")
+                else if (settingPacket.setting == "setSeed")
                 {
-                    currentLobby.settings.setSeed = (level.newValue == "True");
+                    currentLobby.settings.setSeed = (settingPacket.newValue == "True");
                 }
-                else if (level.setting == "forfeitOnDeath")
+                else if (settingPacket.setting == "forfeitOnDeath")
                 {
-                    currentLobby.settings.forfeitOnDeath = (level.newValue == "True");
+                    currentLobby.settings.forfeitOnDeath = (settingPacket.newValue == "True");
                 }
-                else if (level.setting == "levelFilter")
+                else if (settingPacket.setting == "levelFilter")
                 {
-                    currentLobby.settings.levelFilter = level.newValue;
+                    currentLobby.settings.levelFilter = settingPacket.newValue;
                 }
-                else if (level.setting == "multiplayerItems")
+                else if (settingPacket.setting == "multiplayerItems")
                 {
-                    currentLobby.settings.useMultiplayerItems = (level.newValue == "True");
+                    currentLobby.settings.useMultiplayerItems = (settingPacket.newValue == "True");
                 }
 
                 currentLobby.settings.updateFields();
@@ -745,9 +745,9 @@ public class RepoVersus : BaseUnityPlugin
 
                 // Keys are copied with ToList first because replacing dictionary values while
                 // iterating its live key collection throws.
-                foreach (var key in currentLobby.playerData.Keys.ToList())
+                foreach (var player in currentLobby.playerData.Keys.ToList())
                 {
-                    currentLobby.playerData[key] = new ServerManager.PlayerData();
+                    currentLobby.playerData[player] = new ServerManager.PlayerData();
                 }
 
                 ExtractTracking.extract = 1;

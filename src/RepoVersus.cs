@@ -130,20 +130,20 @@ namespace RepoVersus
 
                 // These three buttons are hidden, and Quit and Settings are moved into the freed
                 // positions.
-                Transform UnusedButton1 = Buttons.Find("Menu Button - Public Game");
-                UnusedButton1.gameObject.SetActive(false);
+                Transform publicButton = Buttons.Find("Menu Button - Public Game");
+                publicButton.gameObject.SetActive(false);
 
-                Transform UnusedButton2 = Buttons.Find("Menu Button - singleplayer");
-                UnusedButton2.gameObject.SetActive(false);
+                Transform singlePlayerButton = Buttons.Find("Menu Button - singleplayer");
+                singlePlayerButton.gameObject.SetActive(false);
 
-                Transform UnusedButton3 = Buttons.Find("Menu Button - Tutorial");
-                UnusedButton3.gameObject.SetActive(false);
+                Transform tutorialButton = Buttons.Find("Menu Button - Tutorial");
+                tutorialButton.gameObject.SetActive(false);
                 
-                Transform QuitGame = Buttons.Find("Menu Button - Quit game");
-                QuitGame.localPosition = UnusedButton3.localPosition;
+                Transform quitButton = Buttons.Find("Menu Button - Quit game");
+                quitButton.localPosition = tutorialButton.localPosition;
                 
-                Transform Settings = Buttons.Find("Menu Button - Settings");
-                Settings.localPosition = UnusedButton2.localPosition;
+                Transform settingsButton = Buttons.Find("Menu Button - Settings");
+                settingsButton.localPosition = singlePlayerButton.localPosition;
             });
 
             Logger.LogInfo(

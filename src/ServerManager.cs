@@ -433,9 +433,9 @@ internal static class ServerManager
                     filterButton.rectTransform.localScale = new Vector2(0.7f, 0.7f);
                     filterButton.labelTMP.fontStyle |= FontStyles.Bold;
                     filterButton.labelTMP.fontSize = 30;
-                    Vector3 temp = filterButton.rectTransform.localPosition;
-                    temp.x = -10f;
-                    filterButton.rectTransform.localPosition = temp;
+                    Vector3 position = filterButton.rectTransform.localPosition;
+                    position.x = -10f;
+                    filterButton.rectTransform.localPosition = position;
                     return filterButton.rectTransform;
                 });
                 // The negative top padding pulls the button up against the element above it.
@@ -447,9 +447,9 @@ internal static class ServerManager
                     filterButton.rectTransform.localScale = new Vector2(0.7f, 0.7f);
                     filterButton.labelTMP.fontStyle |= FontStyles.Bold;
                     filterButton.labelTMP.fontSize = 30;
-                    Vector3 temp = filterButton.rectTransform.localPosition;
-                    temp.x = -10f;
-                    filterButton.rectTransform.localPosition = temp;
+                    Vector3 position = filterButton.rectTransform.localPosition;
+                    position.x = -10f;
+                    filterButton.rectTransform.localPosition = position;
                     return filterButton.rectTransform;
                 });
                 filterButton.repoScrollViewElement.topPadding = -20f;

@@ -21,9 +21,9 @@ namespace RepoVersus
                 return;
             }
 
-            GameObject canvas = HealthUI.instance.transform.Find("HealthMax").gameObject;
-            GameObject clone = UnityEngine.Object.Instantiate(canvas);
-            clone.transform.parent = canvas.transform.parent.parent;
+            GameObject healthMax = HealthUI.instance.transform.Find("HealthMax").gameObject;
+            GameObject clone = UnityEngine.Object.Instantiate(healthMax);
+            clone.transform.parent = healthMax.transform.parent.parent;
             clone.transform.position = new Vector2(590, 315);
             toastText = clone.GetComponent<TextMeshProUGUI>();
             toastText.color = Color.yellow;
