@@ -61,7 +61,7 @@ namespace RepoVersus
                     } else {
                         button.button.onClick.RemoveAllListeners();
                         button.button.onClick.AddListener(delegate {
-                            MenuManager.instance.PagePopUp("Could not open lobby menu", new Color(1f, 1f, 1f), "Sorry! For now only the host can join a lobby.", "Alrighty!", false);
+                            MenuManager.instance.PagePopUp("Could not open lobby menu", Color.white, "Sorry! For now only the host can join a lobby.", "Alrighty!", false);
                         });
                     }
                 }
@@ -119,7 +119,7 @@ namespace RepoVersus
                 }
                 else
                 {
-                    button.buttonText.color = new Color(0.5f, 0.5f, 0.5f);
+                    button.buttonText.color = Color.gray;
                     button.enabled = true;
                 }
 

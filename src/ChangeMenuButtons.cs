@@ -128,7 +128,7 @@ namespace RepoVersus
                 }
                 else
                 {
-                    button.buttonText.color = new Color(0.5f, 0.5f, 0.5f);
+                    button.buttonText.color = Color.gray;
                     button.enabled = true;
                 }
                 // Passing false avoids recursion, because updateStartButton(true) calls setup
@@ -198,8 +198,6 @@ namespace RepoVersus
                 if (allReady)
                 {
                     startButton.enabled = true;
-                    // Color.gray is (0.5, 0.5, 0.5), the same shade setup uses for an enabled
-                    // button.
                     startButton.buttonText.color = Color.gray;
                     startButton.buttonText.SetText("Start match");
                 }

@@ -60,7 +60,7 @@ namespace RepoVersus
                     REPOLabel seedLabel = null;
                     page.AddElementToScrollView(scrollView =>
                     {
-                        seedLabel = MenuAPI.CreateREPOLabel("Seed: " + RepoVersus.currentLobby.seed, scrollView, new Vector2(0f, 0f));
+                        seedLabel = MenuAPI.CreateREPOLabel("Seed: " + RepoVersus.currentLobby.seed, scrollView, Vector2.zero);
                         seedLabel.rectTransform.localScale = new Vector2(0.7f, 0.7f);
                         seedLabel.labelTMP.color = Color.gray;
                         ClientFields.seedField = seedLabel;
@@ -71,7 +71,7 @@ namespace RepoVersus
                     // Levels
                     page.AddElementToScrollView(scrollView =>
                     {
-                        REPOLabel label = MenuAPI.CreateREPOLabel($"Levels: {levels}", scrollView, new Vector2(0, 0));
+                        REPOLabel label = MenuAPI.CreateREPOLabel($"Levels: {levels}", scrollView, Vector2.zero);
                         label.rectTransform.localScale = new Vector2(0.7f, 0.7f);
                         label.labelTMP.color = Color.gray;
                         ClientFields.levelsField = label;
@@ -81,7 +81,7 @@ namespace RepoVersus
                     // Forfeit on death
                     page.AddElementToScrollView(scrollView =>
                     {
-                        REPOLabel label = MenuAPI.CreateREPOLabel("Forfeit on death: " + (RepoVersus.currentLobby.settings.forfeitOnDeath ? "On" : "Off"), scrollView, new Vector2(0, 0));
+                        REPOLabel label = MenuAPI.CreateREPOLabel("Forfeit on death: " + (RepoVersus.currentLobby.settings.forfeitOnDeath ? "On" : "Off"), scrollView, Vector2.zero);
                         label.rectTransform.localScale = new Vector2(0.7f, 0.7f);
                         label.labelTMP.color = Color.gray;
                         ClientFields.ffOnDeathField = label;
@@ -92,7 +92,7 @@ namespace RepoVersus
                     REPOLabel filterLabel = null;
                     page.AddElementToScrollView(scrollView =>
                      {
-                         filterLabel = MenuAPI.CreateREPOLabel(levelFilter == "All" ? levelFilter : "Only " + levelFilter, scrollView, new Vector2(0f, 0f));
+                         filterLabel = MenuAPI.CreateREPOLabel(levelFilter == "All" ? levelFilter : "Only " + levelFilter, scrollView, Vector2.zero);
                          filterLabel.rectTransform.localScale = new Vector2(0.7f, 0.7f);
                          filterLabel.labelTMP.color = Color.gray;
                          ClientFields.levelFilterField = filterLabel;
@@ -104,7 +104,7 @@ namespace RepoVersus
                     REPOLabel mpItemsLabel = null;
                     page.AddElementToScrollView(scrollView =>
                     {
-                        mpItemsLabel = MenuAPI.CreateREPOLabel("Multiplayer items off", scrollView, new Vector2(0f, 0f));
+                        mpItemsLabel = MenuAPI.CreateREPOLabel("Multiplayer items off", scrollView, Vector2.zero);
                         mpItemsLabel.rectTransform.localScale = new Vector2(0.7f, 0.7f);
                         mpItemsLabel.labelTMP.color = Color.gray;
                         ClientFields.useMultiplayerItemsField = mpItemsLabel;
@@ -127,7 +127,7 @@ namespace RepoVersus
                            settingsPacket.newValue = setSeed.ToString();
                            RepoVersus.sendWsMessage(JsonUtility.ToJson(settingsPacket));
                            RepoVersus.setNewLobbyForTeam();
-                       }, scrollView, new Vector2(0f, 0f), "ON", "OFF", !setSeed).rectTransform);
+                       }, scrollView, Vector2.zero, "ON", "OFF", !setSeed).rectTransform);
 
                     // Seed field
                     page.AddElementToScrollView(scrollView =>
@@ -142,7 +142,7 @@ namespace RepoVersus
                             RepoVersus.sendWsMessage(JsonUtility.ToJson(settingsPacket));
                             RepoVersus.setNewLobbyForTeam();
                         },
-                        scrollView, new Vector2(0f, 0f), false, "", RepoVersus.currentLobby.seed);
+                        scrollView, Vector2.zero, false, "", RepoVersus.currentLobby.seed);
                         return seedFieldHost.rectTransform;
                     });
                     seedFieldHost.repoScrollViewElement.visibility = setSeed;
@@ -158,7 +158,7 @@ namespace RepoVersus
                            settingsPacket.newValue = forfeitOnDeath.ToString();
                            RepoVersus.sendWsMessage(JsonUtility.ToJson(settingsPacket));
                            RepoVersus.setNewLobbyForTeam();
-                       }, scrollView, new Vector2(0f, 0f), "ON", "OFF", forfeitOnDeath).rectTransform);
+                       }, scrollView, Vector2.zero, "ON", "OFF", forfeitOnDeath).rectTransform);
 
                     // Level amount
                     page.AddElementToScrollView(scrollView =>
@@ -175,7 +175,7 @@ namespace RepoVersus
 
                             RepoVersus.sendWsMessage(payload);
                             RepoVersus.setNewLobbyForTeam();
-                        }, scrollView, new Vector2(0f, 0f), 1, 20, levels);
+                        }, scrollView, Vector2.zero, 1, 20, levels);
                         UIManager.removeSliderBackground(slider);
                         return slider.rectTransform;
                     });
@@ -220,7 +220,7 @@ namespace RepoVersus
                            settingsPacket.newValue = mpItems.ToString();
                            RepoVersus.sendWsMessage(JsonUtility.ToJson(settingsPacket));
                            RepoVersus.setNewLobbyForTeam();
-                       }, scrollView, new Vector2(0f, 0f), "ON", "OFF", useMultiplayerItems).rectTransform);
+                       }, scrollView, Vector2.zero, "ON", "OFF", useMultiplayerItems).rectTransform);
                 }
             }
 
