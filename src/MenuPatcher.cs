@@ -20,15 +20,15 @@ namespace RepoVersus
             // A copy is taken so the loops can run safely even if buttons register or unregister
             // during hover handling.
             var allButtons = Instance.allMenuButtons.ToList<MenuButton>();
-            foreach(var allMenuButton in allButtons)
+            foreach(var button in allButtons)
             {
                 // Buttons are processed when hovered, without a page, covered by a page on top, or
                 // on a page that is neither inactive nor closing.
-                if ((allMenuButton.hovering || !allMenuButton.parentPage || allMenuButton.parentPage.addedPageOnTop) || (allMenuButton.parentPage.currentPageState != MenuPage.PageState.Inactive && allMenuButton.parentPage.currentPageState != MenuPage.PageState.Closing))
+                if ((button.hovering || !button.parentPage || button.parentPage.addedPageOnTop) || (button.parentPage.currentPageState != MenuPage.PageState.Inactive && button.parentPage.currentPageState != MenuPage.PageState.Closing))
                 {
                     try
                     {
-                        allMenuButton.RegisterHover();
+                        button.RegisterHover();
                     }
                     catch (System.NullReferenceException)
                     {
@@ -38,13 +38,13 @@ namespace RepoVersus
             }
             // Every hover is registered before any is processed, keeping the same two-pass order
             // as the game.
-            foreach(var allMenuButton in allButtons)
+            foreach(var button in allButtons)
             {
-                if ((allMenuButton.hovering || !allMenuButton.parentPage || allMenuButton.parentPage.addedPageOnTop) || (allMenuButton.parentPage.currentPageState != MenuPage.PageState.Inactive && allMenuButton.parentPage.currentPageState != MenuPage.PageState.Closing))
+                if ((button.hovering || !button.parentPage || button.parentPage.addedPageOnTop) || (button.parentPage.currentPageState != MenuPage.PageState.Inactive && button.parentPage.currentPageState != MenuPage.PageState.Closing))
                 {
                     try
                     {
-                        allMenuButton.ProcessHover();
+                        button.ProcessHover();
                     }
                     catch (System.NullReferenceException)
                     {
